@@ -139,7 +139,7 @@ namespace server_method {
                 case var type when type == "System.Boolean":
                     return new Schema { Required = true, Type = "boolean" };
 
-                case var type when type == "System.Boolean?":
+                case var type when type == "System.Boolean?" || type == "System.Nullable(Of System.Boolean)":
                     return new Schema { Type = "boolean" };
 
                 case var type when type == "System.String":
@@ -148,19 +148,19 @@ namespace server_method {
                 case var type when type == "System.DateTime" || type == "System.DateTimeOffset":
                     return new Schema { Required = true, Format = "date-time", Type = "string" };
 
-                case var type when type == "System.DateTime?" || type == "System.DateTimeOffset?":
+                case var type when type == "System.DateTime?" || type == "System.DateTimeOffset?" || type == "System.Nullable(Of System.DateTime)" || type == "System.Nullable(Of System.DateTimeOffset)":
                     return new Schema { Format = "date-time", Type = "string" };
 
                 case var type when type == "System.Int16" || type == "System.Int32" || type == "System.Int64":
                     return new Schema { Required = true, Type = "integer" };
 
-                case var type when type == "System.Int16?" || type == "System.Int32?" || type == "System.Int64?":
+                case var type when type == "System.Int16?" || type == "System.Int32?" || type == "System.Int64?" || type == "System.Nullable(Of System.Int16)" || type == "System.Nullable(Of System.Int32)" || type == "System.Nullable(Of System.Int64)":
                     return new Schema { Type = "integer" };
 
                 case var type when type == "System.Single" || type == "System.Double" || type == "System.Decimal":
                     return new Schema { Required = true, Type = "number" };
 
-                case var type when type == "System.Single?" || type == "System.Double?" || type == "System.Decimal?":
+                case var type when type == "System.Single?" || type == "System.Double?" || type == "System.Decimal?" || type == "System.Nullable(Of System.Single)" || type == "System.Nullable(Of System.Double)" || type == "System.Nullable(Of System.Decimal)":
                     return new Schema { Type = "number" };
 
                 // Both C# and Visual Basic spellings are listed, qualified and unqualified, since
