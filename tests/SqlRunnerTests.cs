@@ -6,7 +6,7 @@ namespace tests
 {
     public class SqlRunnerTests
     {
-        static string File() => "Data Source=" + Path.Combine(Directory.CreateTempSubdirectory().FullName, "test.db");
+        static string TemporaryDatabase() => "Data Source=" + Path.Combine(Directory.CreateTempSubdirectory().FullName, "test.db");
 
         static void CreateInsertQuery(string connectionString, params string[] engine)
         {
@@ -22,14 +22,14 @@ namespace tests
         [InlineData("--mysql", "Server=localhost;User ID=sqlrunner;Password=sqlrunner;Database=sqlrunner")]
         public void RunsNonQueryThenQuery(string engine, string connectionString)
         {
-            CreateInsertQuery(connectionString ?? File(), engine);
+            CreateInsertQuery(connectionString ?? TemporaryDatabase(), engine);
         }
 
         [Fact]
         public void RunsOnSqlServerByDefault()
         {
             var port = Programs.FreePort();
-            using (var server = Programs.Start("sqlserver", port.ToString(), File()))
+            using (var server = Programs.Start("sqlserver", port.ToString(), TemporaryDatabase()))
             {
                 try
                 {
@@ -46,7 +46,7 @@ namespace tests
         [Fact]
         public void ReportsBadSqlOnStandardError()
         {
-            var (output, error, exitCode) = Programs.Run("sqlrunner", "SELEC 1", File(), "--query", "--sqlite");
+            var (output, error, exitCode) = Programs.Run("sqlrunner", "SELEC 1", TemporaryDatabase(), "--query", "--sqlite");
             Assert.Equal("", output);
             Assert.Contains("syntax error", error);
             Assert.Equal(1, exitCode);
