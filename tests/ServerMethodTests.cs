@@ -30,7 +30,9 @@ namespace tests
                     {'type': 'integer', 'required': true, 'in': 'query', 'name': 'id'},
                     {'type': 'integer', 'in': 'query', 'name': 'count'},
                     {'type': 'string', 'in': 'query', 'name': 'name'},
-                    {'type': 'string', 'format': 'date-time', 'in': 'query', 'name': 'since'}]}},
+                    {'type': 'string', 'format': 'date-time', 'in': 'query', 'name': 'since'}]},
+                    'post': {'operationId': 'OrdersController.Find', 'parameters': [
+                    {'type': 'string', 'in': 'body', 'name': 'name'}]}},
                 'Orders/Save': {'post': {'operationId': 'OrdersController.Save', 'parameters': [
                     {'type': 'object', 'in': 'body', 'name': 'order'},
                     {'type': 'boolean', 'required': true, 'in': 'body', 'name': 'notify'}]}},
@@ -47,6 +49,9 @@ public class Order { public int Id { get; set; } }
 public class OrdersController : Controller
 {
     public string Find(int id, int? count, string name, DateTime? since) { return name; }
+
+    [HttpPost]
+    public string Find(string name) { return name; }
 
     [HttpPost]
     public void Save([FromBody] Order order, bool notify) { }

@@ -24,21 +24,17 @@ namespace server_method {
 
                 compilation = compilation.AddReferences(references);
 
-                foreach(var filePath in filePaths) {
-                    var syntaxTree = CSharpSyntaxTree.ParseText(File.ReadAllText(filePath));
+                // Every file's tree is added before any model is taken, so the semantic model sees
+                // the types declared in each file of the folder.
+                compilation = compilation.AddSyntaxTrees(filePaths.Select(filePath => CSharpSyntaxTree.ParseText(File.ReadAllText(filePath))));
+
+                foreach(var syntaxTree in compilation.SyntaxTrees) {
                     // Only classes whose base list is exactly "Controller" are kept; a class that
                     // also implements an interface, or derives from a controller subclass, fails
                     // this text match and is never scanned.
                     var classes = syntaxTree.GetRoot().DescendantNodes().OfType<ClassDeclarationSyntax>().Where(@class => @class.BaseList?.Types.ToString() == "Controller");
 
                     if (classes.Any()) {
-                        // A tree is added to the compilation only when it holds a matching
-                        // controller, so types declared in other files of the folder are not seen
-                        // by the semantic model.
-                        compilation = compilation.AddSyntaxTrees(syntaxTree);
-
-                        // The model is taken after this tree is added, so it sees every controller
-                        // tree added so far, but none added later.
                         var model = compilation.GetSemanticModel(syntaxTree);
 
                         // Every public method nested anywhere in a matched class is emitted,

@@ -89,9 +89,13 @@ namespace server_method {
 
             string route = serverMethod.Route().Replace("[controller]", tags).Replace("[action]", action);
 
-            // JObject.Add throws on a duplicate key, so two actions resolving to the same route
-            // abort the whole run.
-            paths.Add(route, method);
+            // Actions resolving to the same route share its entry, one key per verb; for the same
+            // verb the last one wins.
+            if (paths[route] is JObject path) {
+                path[verb] = method[verb];
+            } else {
+                paths.Add(route, method);
+            }
         }
 
         private static JObject Parameter<TParameter>(IServerMethod<TParameter> serverMethod, TParameter parameter, string verb) {

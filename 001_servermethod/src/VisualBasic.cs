@@ -30,15 +30,13 @@ namespace server_method
 
                 compilation = compilation.AddReferences(references);
 
-                foreach (string file in files)
+                // Every tree is added before any GetSemanticModel, so types declared in any file
+                // bind; asking for a model of a tree outside the compilation throws.
+                compilation = compilation.AddSyntaxTrees(files.Select(file => VisualBasicSyntaxTree.ParseText(File.ReadAllText(file))));
+
+                foreach (var syntax in compilation.SyntaxTrees)
                 {
-                    var syntax = VisualBasicSyntaxTree.ParseText(File.ReadAllText(file));
-
                     var classes = syntax.GetRoot().DescendantNodes().OfType<ClassBlockSyntax>();
-
-                    // The tree must be added before GetSemanticModel; asking for a model of a tree
-                    // outside the compilation throws.
-                    compilation = compilation.AddSyntaxTrees(syntax);
 
                     var model = compilation.GetSemanticModel(syntax);
 
@@ -83,9 +81,9 @@ namespace server_method
 
         public string ControllerType()
         {
-            // Assumes the method statement sits in a method block whose parent is the class block;
-            // for any other nesting the cast yields null and this throws.
-            return (this.method.Parent.Parent as ClassBlockSyntax).ClassStatement.Identifier.ToString();
+            // The method statement sits in the class block itself when it is MustOverride, else in a
+            // method block whose parent is the class block; for any other nesting this throws.
+            return (this.method.Parent as ClassBlockSyntax ?? this.method.Parent.Parent as ClassBlockSyntax).ClassStatement.Identifier.ToString();
         }
 
         public IEnumerable<ParameterSyntax> Parameters()
@@ -119,7 +117,7 @@ namespace server_method
 
         public string Route()
         {
-            ClassBlockSyntax @class = this.method.Parent.Parent as ClassBlockSyntax;
+            ClassBlockSyntax @class = this.method.Parent as ClassBlockSyntax ?? this.method.Parent.Parent as ClassBlockSyntax;
 
 
             // Default route used when the class has no Route attribute; if several are present,
