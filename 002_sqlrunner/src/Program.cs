@@ -14,8 +14,7 @@ namespace sqlrunner
     {
         public static string ToJson(DbDataReader rdr)
         {
-            var sb = new System.Text.StringBuilder();
-            var sw = new System.IO.StringWriter(sb);
+            var sw = new System.IO.StringWriter();
 
             using (JsonWriter writer = new JsonTextWriter(sw))
             {
@@ -65,7 +64,7 @@ namespace sqlrunner
         {
             // UTF-8 output keeps non-ASCII text in rows intact regardless of the console's default
             // code page.
-            Console.OutputEncoding = System.Text.Encoding.UTF8;
+            Console.OutputEncoding = Encoding.UTF8;
             var sql = Console.In.ReadToEnd();
             // Any argument count or engine flag other than the four named ones falls through to
             // SQL Server, so fewer than two arguments throws on args[0] or args[1] before anything
