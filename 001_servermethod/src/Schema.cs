@@ -78,7 +78,7 @@ namespace server_method {
             });
 
             // Evaluated lazily when the JObject is built below, after verb is final.
-            var parameters = serverMethod.Parameters().Select(parameter => Parameter<TParameter>(serverMethod, parameter, verb));
+            var parameters = serverMethod.Parameters().Select(parameter => Parameter(serverMethod, parameter, verb));
 
             JObject method = new JObject();
 
