@@ -7,8 +7,9 @@ if ! command -v pg_ctlcluster > /dev/null || ! command -v mariadb > /dev/null; t
     apt-get update
     DEBIAN_FRONTEND=noninteractive apt-get install -y postgresql mariadb-server
 fi
-service postgresql start
-service mariadb start
+# A lock file left by a server that no longer answers would stop it from starting.
+pg_isready -q || { rm -f /var/run/postgresql/.s.PGSQL.5432.lock; service postgresql start; }
+mariadb-admin ping > /dev/null 2>&1 || service mariadb start
 su postgres -c "psql -q -c \"ALTER USER postgres PASSWORD 'postgres'\""
 mariadb -e "CREATE DATABASE IF NOT EXISTS sqlrunner; CREATE USER IF NOT EXISTS 'sqlrunner'@'localhost' IDENTIFIED BY 'sqlrunner'; GRANT ALL ON sqlrunner.* TO 'sqlrunner'@'localhost'"
 dotnet test tests
