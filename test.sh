@@ -9,7 +9,7 @@ if ! command -v pg_ctlcluster > /dev/null || ! command -v mariadb > /dev/null; t
 fi
 # A lock file left by a server that no longer answers would stop it from starting.
 pg_isready -q || { rm -f /var/run/postgresql/.s.PGSQL.5432.lock; service postgresql start; }
-mariadb-admin ping > /dev/null 2>&1 || service mariadb start
+service mariadb start
 su postgres -c "psql -q -c \"ALTER USER postgres PASSWORD 'postgres'\""
 mariadb -e "CREATE DATABASE IF NOT EXISTS sqlrunner; CREATE USER IF NOT EXISTS 'sqlrunner'@'localhost' IDENTIFIED BY 'sqlrunner'; GRANT ALL ON sqlrunner.* TO 'sqlrunner'@'localhost'"
 dotnet test tests
